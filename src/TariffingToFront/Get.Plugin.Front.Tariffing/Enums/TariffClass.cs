@@ -1,0 +1,9 @@
+namespace Get.Plugin.Front.Tariffing.Enums
+{
+    public enum TariffClass
+    {
+        Male,
+        Female,
+        HistoryMale
+    }
+}
