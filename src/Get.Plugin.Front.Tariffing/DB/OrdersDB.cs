@@ -38,7 +38,7 @@ namespace Get.Plugin.Front.Tariffing.DB
 
 		public static void Remove(Guid orderId)
 		{
-			_orderIds.Remove(orderId);
+			_orderIds.Remove(orderId.ToString());
 		}
 
 		public void Dispose()

@@ -1,4 +1,3 @@
-using Get.Plugin.Front.Tariffing.Commands;
 using Newtonsoft.Json;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
