@@ -685,6 +685,10 @@ namespace Get.Plugin.Front.Tariffing.Observers
             catch (EntityAlreadyInUseException) 
             {
                 var notStartedOrder = _notStartedServices.FirstOrDefault(orderId => orderId == _currentOrder.Id);
+                if (notStartedOrder == Guid.Empty)
+                {
+                    _notStartedServices.Add(_currentOrder.Id);
+                }
                 PluginContext.Log.Error($"At the moment the order is in the editing stage. The service will be launched later.");
                 PluginContext.Operations.AddErrorMessage($"Стол {_currentOrder.Tables.First().Number}. Заказ {_currentOrder.Number} сейчас редактиурется. Услуга будет запущена позже.", "Get.Front.Tariffing", TimeSpan.FromSeconds(30));
             }
