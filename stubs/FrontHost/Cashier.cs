@@ -14,7 +14,7 @@ namespace Get.Plugin.Front.Tariffing.FrontHost
     using Resto.Front.Api.OperationContexts;
     using Resto.Front.Api.UI;
 
-    public partial class Front
+    public partial class IikoFront
     {
         /// <summary>
         /// Opens a new order on the table, with one guest, on the order screen; gives its number.

@@ -17,7 +17,7 @@ namespace Get.Plugin.Front.Tariffing.FrontHost
     using Resto.Front.Api.Exceptions;
     using Resto.Front.Api.UI;
 
-    public partial class Front
+    public partial class IikoFront
     {
         /// <summary>
         /// The operation service: the plugin's own (PluginContext.Operations), or the one handed over by TryEditCurrentOrder
@@ -25,10 +25,10 @@ namespace Get.Plugin.Front.Tariffing.FrontHost
         /// </summary>
         private sealed class Operations : IOperationService
         {
-            private readonly Front _front;
+            private readonly IikoFront _front;
             private readonly bool _handed;
 
-            public Operations(Front front, bool handed)
+            public Operations(IikoFront front, bool handed)
             {
                 _front = front;
                 _handed = handed;
@@ -247,7 +247,7 @@ namespace Get.Plugin.Front.Tariffing.FrontHost
         /// </summary>
         private sealed class EditSession : IEditSession, IEditSessionResult
         {
-            public List<Action<Front, Func<IOrderStub, Order>>> Changes { get; } = new List<Action<Front, Func<IOrderStub, Order>>>();
+            public List<Action<IikoFront, Func<IOrderStub, Order>>> Changes { get; } = new List<Action<IikoFront, Func<IOrderStub, Order>>>();
 
             public Dictionary<NewOrderStub, Order> Created { get; } = new Dictionary<NewOrderStub, Order>();
 

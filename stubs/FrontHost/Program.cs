@@ -36,7 +36,7 @@ namespace Get.Plugin.Front.Tariffing.FrontHost
         {
             Console.OutputEncoding = new UTF8Encoding(false);
             Console.InputEncoding = new UTF8Encoding(false);
-            using (var front = new Front(Front.LoadRestaurant(), Path.GetFullPath("front-data"), Console.ReadLine))
+            using (var front = new IikoFront(IikoFront.LoadRestaurant(), Path.GetFullPath("front-data"), Console.ReadLine))
             {
                 front.Write("host", $"Data folder: {front.GetDataStorageDirectoryPath()}. Type 'help' for the commands.");
                 front.StartPlugin();
@@ -58,7 +58,7 @@ namespace Get.Plugin.Front.Tariffing.FrontHost
             }
         }
 
-        private static void Run(Front front, string[] words)
+        private static void Run(IikoFront front, string[] words)
         {
             if (words.Length == 0)
             {

@@ -24,7 +24,7 @@ namespace Get.Plugin.Front.Tariffing.FrontHost
     using Resto.Front.Api.OperationContexts;
     using Resto.Front.Api.UI;
 
-    public partial class Front : INotificationService, ILog, IIntegrationService, IViewManager, IDisposable
+    public partial class IikoFront : INotificationService, ILog, IIntegrationService, IViewManager, IDisposable
     {
         private readonly object _sync = new object();
         private readonly object _queueSync = new object();
@@ -51,7 +51,7 @@ namespace Get.Plugin.Front.Tariffing.FrontHost
         private Order _screenOrder;
         private TariffingPlugin _plugin;
 
-        public Front(Restaurant restaurant, string dataDirectory, Func<string> readLine)
+        public IikoFront(Restaurant restaurant, string dataDirectory, Func<string> readLine)
         {
             _restaurant = restaurant;
             _dataDirectory = dataDirectory;
