@@ -19,7 +19,7 @@ namespace Get.Plugin.Front.Tariffing.Tests
     /// </summary>
     internal sealed class Host : IDisposable
     {
-        public const string Card = "0A1B2C3D";
+        public static readonly string Card = CardOf(2);
 
         public Host(Action<Restaurant> change = null, bool cards = true)
         {
@@ -32,7 +32,7 @@ namespace Get.Plugin.Front.Tariffing.Tests
             {
                 var classes = new[] { "Male", "Female", "HistoryMale" };
                 var sections = Restaurant.Sections.Select((s, i) => new CardManagerDriver.DTOs.Section(s.Id, s.Name, classes[i],
-                    s.Tables.Select(t => new CardManagerDriver.DTOs.Table(t.Id, t.Number, t.Number == 2 ? Card : string.Empty)).ToList())).ToList();
+                    s.Tables.Select(t => new CardManagerDriver.DTOs.Table(t.Id, t.Number, CardOf(t.Number))).ToList())).ToList();
                 File.WriteAllText(CardFile, JsonConvert.SerializeObject(new RestSectionsInfo(sections)));
             }
 
@@ -74,6 +74,8 @@ namespace Get.Plugin.Front.Tariffing.Tests
             Front.WaitForNotifications();
         }
 
+        public static string CardOf(int table) => $"0A1B2C{table:D2}";
+
         public Order Order(int number) => Front.FindOrder(number);
 
         public ServiceItem Service(int number) => Order(number).Items.OfType<ServiceItem>().Single(s => !s.Deleted);
@@ -96,12 +98,12 @@ namespace Get.Plugin.Front.Tariffing.Tests
         }
 
         /// <summary>
-        /// An order opened by the bracelet's read at table 2, printed, its service started by StopServiceTimer.
+        /// An order opened by the bracelet's read at the table, printed, its service started by StopServiceTimer.
         /// </summary>
-        public int BraceletOrder()
+        public int BraceletOrder(int table = 2)
         {
-            Read($"Card [{Card}]");
-            var number = Resto.Front.Api.PluginContext.Operations.GetOrders().Single().Number;
+            Read($"Card [{CardOf(table)}]");
+            var number = Resto.Front.Api.PluginContext.Operations.GetOrders().Single(o => o.Tables[0].Number == table).Number;
             Front.OpenOrder(number);
             Front.LeaveOrder();
             Until(() => Service(number).IsStarted);
