@@ -8,9 +8,7 @@ namespace Get.Plugin.Front.Tariffing.FrontHost
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
-    using System.Reactive.Disposables;
     using System.Reactive.Subjects;
-    using System.Text;
     using System.Threading;
     using Newtonsoft.Json;
     using Resto.Front.Api;

@@ -9,7 +9,6 @@ using Get.Plugin.Front.Tariffing.FrontHost;
 using Get.Plugin.Front.Tariffing.Handlers;
 using Get.Plugin.Front.Tariffing.Timers;
 using Newtonsoft.Json;
-using Resto.Front.Api.Data.Orders;
 using Xunit;
 
 namespace Get.Plugin.Front.Tariffing.Tests

@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Get.Plugin.Front.Tariffing.CardManagerDriver.DTOs;
-using Get.Plugin.Front.Tariffing.DTOs;
 using Get.Plugin.Front.Tariffing.Enums;
 using Get.Plugin.Front.Tariffing.Exceptions;
 using Get.Plugin.Front.Tariffing.FrontHost;
 using Get.Plugin.Front.Tariffing.Observers;
 using Newtonsoft.Json;
-using Resto.Front.Api.Data.Assortment;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
