@@ -87,7 +87,11 @@ namespace Get.Plugin.Front.Tariffing.FrontHost
             PluginContext.Notifications = this;
             PluginContext.Log = this;
             PluginContext.Integration = this;
-            PluginContext.ShutdownHandler = () => _shutdownRequested = true;
+            PluginContext.ShutdownHandler = () =>
+            {
+                _shutdownRequested = true;
+                StopPlugin();
+            };
             _shutdownRequested = false;
 
             var plugin = new TariffingPlugin();

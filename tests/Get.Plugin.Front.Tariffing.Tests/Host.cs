@@ -69,8 +69,6 @@ namespace Get.Plugin.Front.Tariffing.Tests
         public void Read(string line)
         {
             File.AppendAllText(Path.Combine(DataDirectory, "COM3"), line + "\n");
-            Thread.Sleep(1000);
-            Front.WaitForNotifications();
         }
 
         public static string CardOf(int table) => $"0A1B2C{table:D2}";
@@ -102,6 +100,8 @@ namespace Get.Plugin.Front.Tariffing.Tests
         public int BraceletOrder(int table = 2)
         {
             Read($"Card [{CardOf(table)}]");
+            Until(() => Resto.Front.Api.PluginContext.Operations.GetOrders().Any(o => o.Tables[0].Number == table && CustomDataHandler.TryGet(o.Id, out _)));
+            Front.WaitForNotifications();
             var number = Resto.Front.Api.PluginContext.Operations.GetOrders().Single(o => o.Tables[0].Number == table).Number;
             Front.OpenOrder(number);
             Front.LeaveOrder();

@@ -58,11 +58,14 @@ namespace Get.Plugin.Front.Tariffing.Tests
             using (var host = new Host())
             {
                 host.Read("No card");
+                Host.Until(() => host.Shows("Card is empty"));
                 host.Read("Card [FFFFFFFF]");
+                Host.Until(() => host.Shows("Не удалось создать заказ после сканирования браслета."));
                 Assert.Empty(PluginContext.Operations.GetOrders());
-                Assert.True(host.Shows("Не удалось создать заказ после сканирования браслета."));
 
                 host.Read($"Card [{Host.Card}]");
+                Host.Until(() => host.Shows("Заказ успешно создан"));
+                host.Front.WaitForNotifications();
                 var order = PluginContext.Operations.GetOrders().Single();
                 Assert.Equal(2, order.Tables.Single().Number);
                 Assert.Equal("2", order.Guests.Single().Name);
@@ -70,8 +73,8 @@ namespace Get.Plugin.Front.Tariffing.Tests
                 Assert.Equal("401", order.Items.OfType<IOrderServiceItem>().Single().Service.Number);
 
                 host.Read($"Card [{Host.Card}]");
+                Host.Until(() => host.Shows("На данный браслет уже заведен столик #2"));
                 Assert.Single(PluginContext.Operations.GetOrders());
-                Assert.True(host.Shows("На данный браслет уже заведен столик #2"));
             }
         }
 
@@ -81,6 +84,8 @@ namespace Get.Plugin.Front.Tariffing.Tests
             using (var host = new Host())
             {
                 host.Read($"Card [{Host.Card}]");
+                Host.Until(() => host.Shows("Заказ успешно создан"));
+                host.Front.WaitForNotifications();
                 Assert.False(host.Service(1).IsStarted);
 
                 host.Front.OpenOrder(1);
