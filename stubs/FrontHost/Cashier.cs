@@ -248,11 +248,6 @@ namespace Get.Plugin.Front.Tariffing.FrontHost
             }
         }
 
-        public Order FindOrder(int number)
-        {
-            return SnapshotOf(FindByNumber(number));
-        }
-
         public string DescribeOrders()
         {
             var text = new StringBuilder();

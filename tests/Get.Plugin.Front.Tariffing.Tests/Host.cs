@@ -73,7 +73,7 @@ namespace Get.Plugin.Front.Tariffing.Tests
 
         public static string CardOf(int table) => $"0A1B2C{table:D2}";
 
-        public Order Order(int number) => Front.FindOrder(number);
+        public Order Order(int number) => (Order)Resto.Front.Api.PluginContext.Operations.GetOrders(true).Single(o => o.Number == number);
 
         public ServiceItem Service(int number) => Order(number).Items.OfType<ServiceItem>().Single(s => !s.Deleted);
 
