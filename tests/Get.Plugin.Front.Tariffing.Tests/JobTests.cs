@@ -6,6 +6,7 @@ using Get.Plugin.Front.Tariffing.FrontHost;
 using Get.Plugin.Front.Tariffing.Handlers;
 using Newtonsoft.Json;
 using Resto.Front.Api;
+using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Orders;
 using Xunit;
 
@@ -180,6 +181,22 @@ namespace Get.Plugin.Front.Tariffing.Tests
 
                 host.Front.PressButton(host.Front.MenuButtons().IndexOf("Get.Front.Tariffing: Удалить старые заказы и базы данных") + 1);
                 Assert.Null(host.Data(number));
+            }
+        }
+
+        [Fact]
+        public void AServiceAddedToTheMenuIsUsedAfterTheMenuButtonUpdatesTheNomenclature()
+        {
+            using (var host = new Host())
+            {
+                host.Restaurant.Products.Add(new Product { Id = Guid.NewGuid(), Number = "404", Name = "Кедровая бочка", Type = ProductType.Service, DescriptionForeign = "{\"service\":\"404\"}", MinimumDurationMinutes = 1 });
+                host.Restaurant.Products.Add(new Product { Id = Guid.NewGuid(), Number = "105", Name = "Тариф бочка", Type = ProductType.Dish, DescriptionForeign = "{\"service\":\"404\"}" });
+                host.Front.PressButton(host.Front.MenuButtons().IndexOf("Get.Front.Tariffing: Обновить номенклатуру") + 1);
+
+                var number = host.Front.NewOrder(1);
+                host.Front.AddProduct("105", 1);
+                host.Front.WaitForNotifications();
+                Assert.Equal("404", host.Service(number).Service.Number);
             }
         }
 
