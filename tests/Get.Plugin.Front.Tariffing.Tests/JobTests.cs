@@ -154,6 +154,16 @@ namespace Get.Plugin.Front.Tariffing.Tests
                 Assert.True(host.Front.PrintBill(number));
                 Assert.Equal(1m, host.Products(number, "301").Single().Amount);
                 Assert.Equal(OrderStatus.Bill, host.Order(number).Status);
+
+                // The sauna has no minimum now, and a hammam is added by hand: nothing to renew, and the bill goes on.
+                var noMinimum = host.BraceletOrder(1);
+                host.Front.StopServiceByHand(noMinimum);
+                host.Restaurant.Products.Single(p => p.Number == "401").MinimumDurationMinutes = null;
+                host.Front.OpenOrder(noMinimum);
+                host.Front.AddProduct("402", 1);
+                host.Front.WaitForNotifications();
+                Assert.True(host.Front.PrintBill(noMinimum));
+                Assert.Empty(host.Products(noMinimum, "301"));
             }
         }
 
@@ -166,6 +176,11 @@ namespace Get.Plugin.Front.Tariffing.Tests
                 Assert.False(host.Front.Pay(number));
                 Assert.Equal(OrderStatus.New, host.Order(number).Status);
                 Assert.True(host.Shows("необходимо распечатать пречек"));
+
+                // The plugin restarts while the order stays on the screen: the order paid is still the one checked.
+                host.Front.RestartPlugin();
+                host.Front.WaitForNotifications();
+                Assert.False(host.Front.Pay(number));
             }
         }
 
@@ -233,17 +248,38 @@ namespace Get.Plugin.Front.Tariffing.Tests
         {
             using (var host = new Host())
             {
-                var number = host.Front.NewOrder(1);
-                host.Front.AddProduct("104", 1);
-                host.Front.WaitForNotifications();
-                host.Front.MarkOpenElsewhere(number, true);
-                host.Front.LeaveOrder();
-                host.Front.WaitForNotifications();
+                int Queued(int table)
+                {
+                    var queued = host.Front.NewOrder(table);
+                    host.Front.AddProduct("104", 1);
+                    host.Front.WaitForNotifications();
+                    host.Front.MarkOpenElsewhere(queued, true);
+                    host.Front.LeaveOrder();
+                    host.Front.WaitForNotifications();
+                    return queued;
+                }
+
+                // Queued first: an order still edited elsewhere and a deleted one hold up no other.
+                var edited = Queued(1);
+                var deleted = Queued(2);
+                var number = Queued(11);
                 Assert.True(host.Shows("Услуга будет запущена позже."));
                 Assert.False(host.Service(number).IsStarted);
+                host.Front.DeleteOrder(deleted);
+                host.Front.MarkOpenElsewhere(deleted, false);
 
                 host.Front.MarkOpenElsewhere(number, false);
                 Host.Until(() => host.Service(number).IsStarted, 35);
+                Assert.False(host.Service(edited).IsStarted);
+                Assert.False(host.Service(deleted).IsStarted);
+
+                // Started by hand on the other terminal, the queued order is left again: no second start.
+                host.Front.StartServiceByHand(edited);
+                host.Front.MarkOpenElsewhere(edited, false);
+                host.Front.OpenOrder(edited);
+                host.Front.LeaveOrder();
+                host.Front.WaitForNotifications();
+                Assert.True(host.Shows("is already running."));
             }
         }
 

@@ -104,8 +104,10 @@ namespace Get.Plugin.Front.Tariffing.Observers
 
         public static void RemoveByOrderId(Guid id)
         {
-            TryGetExternalData(id, out var extData);
-            Remove(extData);
+            if (TryGetExternalData(id, out var extData))
+            {
+                Remove(extData);
+            }
         }
 
         public static void Remove(ExternalData externalData)

@@ -70,6 +70,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
         {
             try
             {
+                UpdateCurrentOrder(tuple.order);
                 SetProductsAndService();
 
                 if (_service == null || !_service.RateSchedule.MinimumDuration.HasValue)
@@ -517,7 +518,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
 
         private bool CheckTriggerProducts(IOrder order)
         {
-            var triggerProducts = order.Items?.OfType<IOrderProductItem>()?.Where(item => !item.Deleted && DescriptionObserver.IsGeneralTariff(item) || DescriptionObserver.IsDefaultTariff(item))?.ToList();
+            var triggerProducts = order.Items?.OfType<IOrderProductItem>()?.Where(item => !item.Deleted && (DescriptionObserver.IsGeneralTariff(item) || DescriptionObserver.IsDefaultTariff(item)))?.ToList();
 
             if (triggerProducts != null && triggerProducts.Count > 0)
             {
@@ -552,7 +553,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
             }
 
             Tariff generalTariff = null;
-            var isGeneralTariffInOrder = order.Items?.OfType<IOrderProductItem>()?.FirstOrDefault(i => !i.Deleted && !string.IsNullOrEmpty(i.Product.DescriptionForeign) && DescriptionObserver.TryGetGeneralTariff(i.Product, out generalTariff));
+            var isGeneralTariffInOrder = order.Items?.OfType<IOrderProductItem>()?.FirstOrDefault(i => !i.Deleted && !string.IsNullOrEmpty(i.Product.DescriptionForeign) && DescriptionObserver.TryGetGeneralTariff(i.Product, out generalTariff)) ?? order.Items?.OfType<IOrderProductItem>()?.FirstOrDefault(i => !string.IsNullOrEmpty(i.Product.DescriptionForeign) && DescriptionObserver.TryGetGeneralTariff(i.Product, out generalTariff));
 
             if (isGeneralTariffInOrder == null)
             {
@@ -605,7 +606,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
                     
                     tuple.order = PluginContext.Operations.GetOrderById(tuple.order.Id);
 
-                    externalData.ServiceId = tuple.order.Items.OfType<IOrderServiceItem>().FirstOrDefault(i => i.Service.Number == otherTariffs.First().ServiceArticle).Id;
+                    externalData.ServiceId = tuple.order.Items.OfType<IOrderServiceItem>().FirstOrDefault(i => i.Service.Number == otherTariffs.First().ServiceArticle)?.Id ?? externalData.ServiceId;
                     CustomDataHandler.AddOrUpdate(externalData);
                     return;
                 }
@@ -717,13 +718,19 @@ namespace Get.Plugin.Front.Tariffing.Observers
             IOrderServiceItem serviceItem = null;
             IOrder updatedOrder = null;
             
-            try
-            {
-                _notStartedServices.ForEach(ordId => bufferOrdersIdsList.Add(ordId));
+            _notStartedServices.ForEach(ordId => bufferOrdersIdsList.Add(ordId));
 
-                foreach (var ordId in bufferOrdersIdsList)
+            foreach (var ordId in bufferOrdersIdsList)
+            {
+                try
                 {
-                    updatedOrder = PluginContext.Operations.GetOrderById(ordId);
+                    updatedOrder = PluginContext.Operations.TryGetOrderById(ordId);
+
+                    if (updatedOrder?.Status != OrderStatus.New)
+                    {
+                        _notStartedServices.Remove(ordId);
+                        continue;
+                    }
 
                     serviceItem = updatedOrder.Items.OfType<IOrderServiceItem>().FirstOrDefault(i => !i.Deleted);
 
@@ -741,30 +748,30 @@ namespace Get.Plugin.Front.Tariffing.Observers
                     CustomDataHandler.AddOrUpdate(new CustomData(updatedOrder.Id, serviceItem.Id, PluginContext.Operations.GetHostTerminal().Id, new List<StopProduct>()));
                     _notStartedServices.RemoveAll(ordId => ordId == updatedOrder.Id);
                 }
-            }
-            catch (EntityAlreadyInUseException)
-            {
-                PluginContext.Log.Error($"Order {updatedOrder.Number} (id: {updatedOrder.Id}). At the moment the order is in the editing stage. The service will be launched later.");
-                PluginContext.Operations.AddErrorMessage($"Стол {updatedOrder.Tables.First().Number}. Не удается запустить услугу в заказе {updatedOrder.Number}. Выйдете из заказа, чтобы услуга была запущена, либо запустите ее вручную.", "Get.Front.Tariffing", TimeSpan.FromSeconds(30));
-            }
-            catch (NullReferenceException ex)
-            {
-                _notStartedServices.RemoveAll(orderId => orderId == updatedOrder.Id);
-                PluginContext.Log.Error($"Order {updatedOrder.Number} (id: {updatedOrder.Id}). Service not found. The order will be removed from the list of orders with unstarted services.\n{ex}");
-                PluginContext.Operations.AddErrorMessage($"Стол {updatedOrder.Tables.First().Number}. В заказе {updatedOrder.Number} отсутвует услуга. Добавьте услугу в заказ.", "Get.Front.Tariffing", TimeSpan.FromSeconds(30));
-            }
-            catch (NotSupportedException)
-            {
-                PluginContext.Log.Error($"Order {updatedOrder.Number} (id: {updatedOrder.Id}). Current screen doesn't support this operation.");
-                return;
-            }
-            catch (OperationCanceledException)
-            {
-                PluginContext.Log.Error($"Order {updatedOrder.Number} (id: {updatedOrder.Id}). The operation was cancelled.");
-            }
-            catch (Exception ex)
-            {
-                PluginContext.Log.Error($"{ex}");
+                catch (EntityAlreadyInUseException)
+                {
+                    PluginContext.Log.Error($"Order {updatedOrder.Number} (id: {updatedOrder.Id}). At the moment the order is in the editing stage. The service will be launched later.");
+                    PluginContext.Operations.AddErrorMessage($"Стол {updatedOrder.Tables.First().Number}. Не удается запустить услугу в заказе {updatedOrder.Number}. Выйдете из заказа, чтобы услуга была запущена, либо запустите ее вручную.", "Get.Front.Tariffing", TimeSpan.FromSeconds(30));
+                }
+                catch (NullReferenceException ex)
+                {
+                    _notStartedServices.RemoveAll(orderId => orderId == updatedOrder.Id);
+                    PluginContext.Log.Error($"Order {updatedOrder.Number} (id: {updatedOrder.Id}). Service not found. The order will be removed from the list of orders with unstarted services.\n{ex}");
+                    PluginContext.Operations.AddErrorMessage($"Стол {updatedOrder.Tables.First().Number}. В заказе {updatedOrder.Number} отсутвует услуга. Добавьте услугу в заказ.", "Get.Front.Tariffing", TimeSpan.FromSeconds(30));
+                }
+                catch (NotSupportedException)
+                {
+                    PluginContext.Log.Error($"Order {updatedOrder.Number} (id: {updatedOrder.Id}). Current screen doesn't support this operation.");
+                    return;
+                }
+                catch (OperationCanceledException)
+                {
+                    PluginContext.Log.Error($"Order {updatedOrder.Number} (id: {updatedOrder.Id}). The operation was cancelled.");
+                }
+                catch (Exception ex)
+                {
+                    PluginContext.Log.Error($"{ex}");
+                }
             }
         }
 
@@ -958,7 +965,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
                 return;
             }
 
-            if (!_service.IsStarted && !CustomDataHandler.ContainsExternalDataByOrderId(_currentOrder.Id) || _notStartedServices.Contains(_currentOrder.Id))
+            if (!_service.IsStarted && (!CustomDataHandler.ContainsExternalDataByOrderId(_currentOrder.Id) || _notStartedServices.Contains(_currentOrder.Id)))
             {
                 PluginContext.Operations.StartService(_currentOrder, _service, TariffingPlugin.Credentials);
 
@@ -1095,7 +1102,12 @@ namespace Get.Plugin.Front.Tariffing.Observers
                 {
                     if (tariff != null ? !string.IsNullOrEmpty(tariff?.RenewalArticle) : false)
                     {
-                        var serviceItem = serviceItems.First(s => s.Service.Number == tariff.ServiceArticle && s.Guest.Id == item.Guest.Id);
+                        var serviceItem = serviceItems.FirstOrDefault(s => s.Service.Number == tariff.ServiceArticle && s.Guest.Id == item.Guest.Id);
+
+                        if (serviceItem == null)
+                        {
+                            continue;
+                        }
 
                         var renewalArticle = tariff.RenewalArticle;
 
