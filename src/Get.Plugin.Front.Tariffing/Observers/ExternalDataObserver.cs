@@ -71,6 +71,11 @@ namespace Get.Plugin.Front.Tariffing.Observers
         {
             var extData = AllExternalData.FirstOrDefault(item => item.OrderId == orderId);
 
+            if (extData == null)
+            {
+                return null;
+            }
+
             var order = PluginContext.Operations.GetOrderById(orderId);
 
             extData.CountMinutes = 0;
