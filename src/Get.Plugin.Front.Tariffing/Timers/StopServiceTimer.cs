@@ -76,7 +76,7 @@ namespace Get.Plugin.Front.Tariffing.Timers
                     return;
                 }
 
-                if (order.Status == OrderStatus.CLOSED || order.Status == OrderStatus.DELETED || order.Status == OrderStatus.WRITTEN_OFF)
+                if (order.Status == OrderStatus.Closed || order.Status == OrderStatus.Deleted || order.Status == OrderStatus.WRITTEN_OFF)
                 {
                     CustomDataHandler.Remove(serviceForStop.OrderId);
                     return;
@@ -136,7 +136,7 @@ namespace Get.Plugin.Front.Tariffing.Timers
                     return;
                 }
 
-                if (order.Status == OrderStatus.CLOSED || order.Status == OrderStatus.DELETED || order.Status == OrderStatus.WRITTEN_OFF)
+                if (order.Status == OrderStatus.Closed || order.Status == OrderStatus.Deleted || order.Status == OrderStatus.WRITTEN_OFF)
 				{
 					PluginContext.Log.Error($"Order {order.Number} (id: {order.Id}). Order will not be edited, since it is in status {order.Status}.");
 					CustomDataHandler.Remove(serviceForStart.OrderId);

@@ -13,8 +13,6 @@ namespace Resto.Front.Api.Data.Orders
         Bill,
         Closed,
         Deleted,
-        CLOSED = Closed,
-        DELETED = Deleted,
         WRITTEN_OFF
     }
 
