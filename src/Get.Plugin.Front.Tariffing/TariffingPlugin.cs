@@ -1,4 +1,5 @@
 using System;
+using System.Reactive.Disposables;
 using Get.Plugin.Front.Tariffing.DB;
 using Get.Plugin.Front.Tariffing.Exceptions;
 using Get.Plugin.Front.Tariffing.Handlers;
@@ -18,7 +19,7 @@ namespace Get.Plugin.Front.Tariffing
         public const string ExtDataKey = "TariffingPlugin";
         public const string Sender = "Get.Front.Tariffing";
         public static ICredentials Credentials;
-        private readonly System.Reactive.Disposables.CompositeDisposable _subs;
+        private readonly CompositeDisposable _subs;
 
         public TariffingPlugin()
         {
@@ -26,7 +27,7 @@ namespace Get.Plugin.Front.Tariffing
             {
                 CheckPin();
 
-                var subs = new System.Reactive.Disposables.CompositeDisposable
+                _subs = new CompositeDisposable
                 {
                     new OrdersDB(),
                     new OrderObserver(),
@@ -39,7 +40,6 @@ namespace Get.Plugin.Front.Tariffing
                         "Get.Front.Tariffing: Удалить старые заказы и базы данных",
                         x => CustomDataHandler.RemoveAllOldOrders())
                 };
-                _subs = subs;
 
                 PluginContext.Log.Info("Get.Front.Tariffing started successfully!");
                 PluginContext.Operations.AddNotificationMessage(
@@ -47,7 +47,7 @@ namespace Get.Plugin.Front.Tariffing
                     Sender,
                     TimeSpan.FromSeconds(10));
             }
-            catch (Resto.Front.Api.Exceptions.ExternalOperationFailedException ex)
+            catch (ExternalOperationFailedException ex)
             {
                 PluginContext.Log.Error("Lost connection with the main cash register. Try again in 1 minute. Error:\n" + ex.Message);
                 PluginContext.Operations.AddErrorMessage("ВНИМАНИЕ! Нет связи с главной кассой. Проверьте подключение к локальной сети и сети Интернет (Wi-Fi) и перезагрузите iikoFront.", Sender, TimeSpan.FromSeconds(30));
@@ -56,7 +56,7 @@ namespace Get.Plugin.Front.Tariffing
             {
                 PluginContext.Log.Error("RestaurantSectionException: " + (ex.InnerException?.Message ?? ex.Message));
             }
-            catch (Resto.Front.Api.Exceptions.AuthenticationException ex)
+            catch (AuthenticationException ex)
             {
                 PluginContext.Operations.AddErrorMessage("Указан некорректный пин-код в конфигурационном файле. Укажите действующий пин-код сотрудника и перезапустите iikoFront.", Sender, TimeSpan.FromSeconds(30));
                 PluginContext.Log.Error("AuthenticationException: " + (ex.InnerException?.Message ?? ex.Message));

@@ -15,7 +15,7 @@ namespace Get.Plugin.Front.Tariffing.Handlers
         {
             if (externalData == null)
                 return;
-            string id = "TariffingPlugin" + string.Format("_{0}", externalData.OrderId);
+            string id = $"TariffingPlugin_{externalData.OrderId}";
             string data = PluginContext.Operations.TryGetCustomData(id);
             if (data == null)
                 data = string.Empty;
@@ -30,13 +30,13 @@ namespace Get.Plugin.Front.Tariffing.Handlers
             if (Settings.Default.AdvancedLogging)
             {
                 PluginContext.Log.Info(string.Format("Order {0} (id: {1}). ExternalData has been successfully added. Current ExternalData:\n{2}",
-                    order.Number, order.Id, JsonConvert.SerializeObject(externalData, Formatting.Indented).ToString()));
+                    order.Number, order.Id, JsonConvert.SerializeObject(externalData, Formatting.Indented)));
             }
         }
 
         public static bool TryGet(Guid orderId, out CustomData externalData)
         {
-            string id = "TariffingPlugin" + string.Format("_{0}", orderId);
+            string id = $"TariffingPlugin_{orderId}";
             string s = PluginContext.Operations.TryGetCustomData(id);
             externalData = string.IsNullOrEmpty(s) ? null : JsonConvert.DeserializeObject<CustomData>(s);
             return externalData != null;
@@ -44,13 +44,13 @@ namespace Get.Plugin.Front.Tariffing.Handlers
 
         public static void Save(CustomData externalData)
         {
-            string id = "TariffingPlugin" + string.Format("_{0}", externalData.OrderId);
+            string id = $"TariffingPlugin_{externalData.OrderId}";
             PluginContext.Operations.AddOrUpdateCustomData(id, JsonConvert.SerializeObject(externalData));
         }
 
         public static void Remove(Guid orderId)
         {
-            PluginContext.Operations.TryRemoveCustomData("TariffingPlugin" + string.Format("_{0}", orderId));
+            PluginContext.Operations.TryRemoveCustomData($"TariffingPlugin_{orderId}");
             if (Settings.Default.AdvancedLogging)
             {
                 PluginContext.Log.Info(string.Format("Order with id {0} remove from DB.", orderId));
@@ -59,7 +59,7 @@ namespace Get.Plugin.Front.Tariffing.Handlers
 
         public static bool ContainsExternalDataByOrderId(Guid orderId)
         {
-            string id = "TariffingPlugin" + string.Format("_{0}", orderId);
+            string id = $"TariffingPlugin_{orderId}";
             return !string.IsNullOrEmpty(PluginContext.Operations.TryGetCustomData(id));
         }
 
@@ -68,7 +68,7 @@ namespace Get.Plugin.Front.Tariffing.Handlers
             var orders = PluginContext.Operations.GetOrders();
             foreach (var order in orders)
             {
-                PluginContext.Operations.TryRemoveCustomData("TariffingPlugin" + string.Format("_{0}", order.Id));
+                PluginContext.Operations.TryRemoveCustomData($"TariffingPlugin_{order.Id}");
             }
         }
 
@@ -78,7 +78,7 @@ namespace Get.Plugin.Front.Tariffing.Handlers
             var result=new List<CustomData>();
             foreach (var order in orders)
             {
-                string t = PluginContext.Operations.TryGetCustomData("TariffingPlugin" + string.Format("_{0}", order.Id));
+                string t = PluginContext.Operations.TryGetCustomData($"TariffingPlugin_{order.Id}");
                 if (!string.IsNullOrEmpty(t))
                 {
                     result.Add(JsonConvert.DeserializeObject<CustomData>(t));
@@ -98,7 +98,7 @@ namespace Get.Plugin.Front.Tariffing.Handlers
                     var order = PluginContext.Operations.TryGetOrderById(orderId);
                     if (order is null || order.Status == OrderStatus.Deleted)
                     {
-                        PluginContext.Operations.TryRemoveCustomData("TariffingPlugin"+ string.Format("_{0}", o));
+                        PluginContext.Operations.TryRemoveCustomData($"TariffingPlugin_{o}");
                         OrdersDB.Remove(orderId);
                         if (Settings.Default.AdvancedLogging)
                         {

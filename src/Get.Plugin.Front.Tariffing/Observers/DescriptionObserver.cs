@@ -22,7 +22,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
 
             generalTariff = !string.IsNullOrEmpty(matches.Value) ? GetTariff(matches, product) : null;
 
-            return generalTariff is not null && generalTariff.Class == ((Enum)tariffClass).DisplayName();
+            return generalTariff is not null && generalTariff.Class == tariffClass.DisplayName();
         }
 
         public static bool TryGetGeneralTariff(IProduct product, out Tariff generalTariff)

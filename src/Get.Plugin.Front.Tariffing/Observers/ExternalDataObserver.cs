@@ -18,17 +18,13 @@ namespace Get.Plugin.Front.Tariffing.Observers
                 if (string.IsNullOrEmpty(allextServValues))
                 {
                     Clear();
-                    var emptyList = new List<ExternalData>();
-                    var serializedList = JsonConvert.SerializeObject(emptyList);
-                    PluginContext.Operations.AddOrUpdateCustomData(TariffingPlugin.ExtDataKey, serializedList); ;
+                    PluginContext.Operations.AddOrUpdateCustomData(TariffingPlugin.ExtDataKey, JsonConvert.SerializeObject(new List<ExternalData>()));
                     allextServValues = PluginContext.Operations.TryGetCustomData(TariffingPlugin.ExtDataKey);
                 }
 
                 if (!string.IsNullOrEmpty(allextServValues))
                 {
-                    var result = JsonConvert.DeserializeObject<List<ExternalData>>(allextServValues);
-
-                    return result;
+                    return JsonConvert.DeserializeObject<List<ExternalData>>(allextServValues);
                 }
 
                 return null;
@@ -63,7 +59,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
 
             if (Settings.Default.AdvancedLogging)
             {
-                PluginContext.Log.Info($"Order {order.Number} (id: {order.Id}). ExternalData has been successfully added. Current ExternalData:\n{JsonConvert.SerializeObject(externalData, Formatting.Indented).ToString()}");
+                PluginContext.Log.Info($"Order {order.Number} (id: {order.Id}). ExternalData has been successfully added. Current ExternalData:\n{JsonConvert.SerializeObject(externalData, Formatting.Indented)}");
             }
         }
 
@@ -85,7 +81,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
 
             if (Settings.Default.AdvancedLogging)
             {
-                PluginContext.Log.Info($"Order {order.Number} (id: {order.Id}). ExternalData in DataBase has been successfully updated. Current ExternalData:\n{JsonConvert.SerializeObject(extData, Formatting.Indented).ToString()}");
+                PluginContext.Log.Info($"Order {order.Number} (id: {order.Id}). ExternalData in DataBase has been successfully updated. Current ExternalData:\n{JsonConvert.SerializeObject(extData, Formatting.Indented)}");
             }
 
             return extData;
@@ -135,8 +131,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
 
         private static void Save(List<ExternalData> externalDatas)
         {
-            var externalDataSerialized = JsonConvert.SerializeObject(externalDatas).ToString();
-            PluginContext.Operations.AddOrUpdateCustomData(TariffingPlugin.ExtDataKey, externalDataSerialized);
+            PluginContext.Operations.AddOrUpdateCustomData(TariffingPlugin.ExtDataKey, JsonConvert.SerializeObject(externalDatas));
         }
     }
 }

@@ -55,15 +55,14 @@ namespace Get.Plugin.Front.Tariffing.Observers
         public OrderObserver()
         {
             CheckAllOrders();
-            var compositeDisposable = new CompositeDisposable();
-            compositeDisposable.Add(PluginContext.Operations.AddButtonToPluginsMenu("Get.Front.Tariffing: Обновить номенклатуру", x => UpdateNomenclature(x)));
-            compositeDisposable.Add(PluginContext.Notifications.OrderChanged.Subscribe(OnNext));
-            compositeDisposable.Add(PluginContext.Notifications.ScreenChanged.Subscribe(OnScreenChanged));
-            compositeDisposable.Add(PluginContext.Notifications.BeforeDeleteOrder.Subscribe(x => AddToDeletedOrdersList(x.Item1.Id)));
-            compositeDisposable.Add(PluginContext.Notifications.ServiceChequePrinted.Subscribe(x => UpdateOrderDataWithGeneralTariff(x)));
-            compositeDisposable.Add(PluginContext.Notifications.BeforeOrderBill.Subscribe(x => ChangeResultSumForService(x)));
-            compositeDisposable.Add(PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(x => CheckOrderBill(x)));
-            _subs = compositeDisposable;
+            _subs = new CompositeDisposable();
+            _subs.Add(PluginContext.Operations.AddButtonToPluginsMenu("Get.Front.Tariffing: Обновить номенклатуру", x => UpdateNomenclature(x)));
+            _subs.Add(PluginContext.Notifications.OrderChanged.Subscribe(OnNext));
+            _subs.Add(PluginContext.Notifications.ScreenChanged.Subscribe(OnScreenChanged));
+            _subs.Add(PluginContext.Notifications.BeforeDeleteOrder.Subscribe(x => AddToDeletedOrdersList(x.Item1.Id)));
+            _subs.Add(PluginContext.Notifications.ServiceChequePrinted.Subscribe(x => UpdateOrderDataWithGeneralTariff(x)));
+            _subs.Add(PluginContext.Notifications.BeforeOrderBill.Subscribe(x => ChangeResultSumForService(x)));
+            _subs.Add(PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(x => CheckOrderBill(x)));
         }
 
         private void CheckOrderBill((IOrder order, IPointOfSale pointOfSale, IOperationService operationService, IViewManager viewManager, INavigatingToPaymentScreenOperationContext context) tuple)
@@ -81,7 +80,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
                 Tariff tariff = null;
                 var productItem = tuple.order.Items.OfType<IOrderProductItem>().FirstOrDefault(i =>
                 {
-                    return (DescriptionObserver.TryGetTariff(i.Product, out tariff) || DescriptionObserver.TryGetGeneralTariff(i.Product, out tariff)) && tariff != null ? !string.IsNullOrEmpty(tariff?.RenewalArticle) : false;
+                    return (DescriptionObserver.TryGetTariff(i.Product, out tariff) || DescriptionObserver.TryGetGeneralTariff(i.Product, out tariff)) && !string.IsNullOrEmpty(tariff?.RenewalArticle);
                 });
 
                 if (productItem == null || tariff == null)
@@ -146,7 +145,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
 
                 foreach (var item in renewalProductsForAdd)
                 {
-                    tuple.operationService.AddOrderProductItem((decimal)item.Amount, item.Product, PluginContext.Operations.GetOrderById(tuple.order.Id), item.Guest, null, TariffingPlugin.Credentials);
+                    tuple.operationService.AddOrderProductItem(item.Amount, item.Product, PluginContext.Operations.GetOrderById(tuple.order.Id), item.Guest, null, TariffingPlugin.Credentials);
                 }
 
                 PluginContext.Log.Info($"Order {tuple.order}. Renewal product has been added successfully.");
@@ -181,7 +180,6 @@ namespace Get.Plugin.Front.Tariffing.Observers
 
                 foreach (var openOrder in PluginContext.Operations.GetOrders(false, true))
                 {
-                    var currentTerminal = PluginContext.Operations.GetHostTerminal().Id;
                     var currentTerminalOrder = PluginContext.Operations.GetOrderById(openOrder.Id);
                     var serviceInOrder = currentTerminalOrder.Items?.OfType<IOrderServiceItem>()?.FirstOrDefault(service => DescriptionObserver.IsDefaultTariff(service));
                     var productsInOrder = currentTerminalOrder.Items?.OfType<IOrderProductItem>()?.Where(item => !string.IsNullOrEmpty(item.Product.DescriptionForeign) && item.Product.DescriptionForeign.Contains("countMinutes")).ToList();
@@ -274,14 +272,10 @@ namespace Get.Plugin.Front.Tariffing.Observers
 
             foreach (var stopProductItem in productsInOrder)
             {
-                int count;
-
-                Decimal cnt = stopProductItem.Amount;
-
-                int.TryParse(cnt.ToString(), out count);
+                int.TryParse(stopProductItem.Amount.ToString(), out var count);
 
                 // Получаем блюдо-переходник по ID
-                var stopProduct = stopProducts.FirstOrDefault(item => System.Guid.Parse(item.StopProductId) == stopProductItem.Id);
+                var stopProduct = stopProducts.FirstOrDefault(item => Guid.Parse(item.StopProductId) == stopProductItem.Id);
 
                 if (DescriptionObserver.TryGetStopProducts(stopProductItem, out StopProduct addedStopProduct) && !stopProductItem.Deleted)
                 {
@@ -371,7 +365,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
                 {
                     return;
                 }
-                System.Threading.Thread.Sleep(1000);
+                Thread.Sleep(1000);
                 PrintStopProductsItems(currentOrder, notPrintedStopProducts, attempt);
             }
         }
@@ -1013,7 +1007,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
                 PluginContext.Log.Error($"Order {order.Number} (id: {order.Id}). On table {order.Tables.First().Number} added {_serviceProducts.Count} tariffs. Remove excess tariffs per order.");
             }
 
-            return productsInOrderCounts != null ? productsInOrderCounts == order.Guests.Count : false;
+            return productsInOrderCounts == order.Guests.Count;
         }
 
         public void SetProductsAndService()
@@ -1062,7 +1056,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
 
                 foreach (var item in tuple.order.Items.OfType<IOrderProductItem>())
                 {
-                    if (!string.IsNullOrEmpty(item.Product.DescriptionForeign) && DescriptionObserver.TryGetStopProducts(item, out StopProduct baseCountOfProduct))
+                    if (!string.IsNullOrEmpty(item.Product.DescriptionForeign) && DescriptionObserver.TryGetStopProducts(item, out _))
                     {
                         countOfStopProductsInOrder++;
                     }
@@ -1100,7 +1094,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
             {
                 if (DescriptionObserver.TryGetTariff(item.Product, out Tariff tariff) || DescriptionObserver.TryGetGeneralTariff(item.Product, out tariff))
                 {
-                    if (tariff != null ? !string.IsNullOrEmpty(tariff?.RenewalArticle) : false)
+                    if (!string.IsNullOrEmpty(tariff?.RenewalArticle))
                     {
                         var serviceItem = serviceItems.FirstOrDefault(s => s.Service.Number == tariff.ServiceArticle && s.Guest.Id == item.Guest.Id);
 
@@ -1135,7 +1129,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
                         if (amount > 0)
                         {
                             var renewalInOrder = order.Items?.OfType<IOrderProductItem>()?.Where(i => i.Guest.Id == item.Guest.Id && !i.Deleted && i.Product.Number == renewalArticle)?.ToList() ?? new List<IOrderProductItem>();
-                            var renewalInOrderProduct = renewalInOrder.FirstOrDefault()?.Product ?? Resto.Front.Api.PluginContext.Operations.GetActiveProducts().FirstOrDefault(i => i.Number == renewalArticle) ?? throw new Exception($"Product with article {renewalArticle} not found.");
+                            var renewalInOrderProduct = renewalInOrder.FirstOrDefault()?.Product ?? PluginContext.Operations.GetActiveProducts().FirstOrDefault(i => i.Number == renewalArticle) ?? throw new Exception($"Product with article {renewalArticle} not found.");
                             var currentAmount = (int)renewalInOrder.Sum(c => c.Amount);
                             var actualAmount = amount - currentAmount;
 
@@ -1160,7 +1154,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
         {
             try
             {
-                _activeServices = Resto.Front.Api.PluginContext.Operations.GetActiveProducts()
+                _activeServices = PluginContext.Operations.GetActiveProducts()
                 .Where(product => product.Type == ProductType.Service).ToList();
             }
             catch (System.Runtime.Remoting.RemotingException remEx)
@@ -1217,7 +1211,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
             _subs?.Dispose();
         }
 
-        private static IReadOnlyList<IProduct> _activeServices = Resto.Front.Api.PluginContext.Operations.GetActiveProducts()
+        private static IReadOnlyList<IProduct> _activeServices = PluginContext.Operations.GetActiveProducts()
                 .Where(product => product.Type == ProductType.Service).ToList();
 
         private static List<Guid> _notStartedServices = new List<Guid>();

@@ -13,7 +13,7 @@ namespace Get.Plugin.Front.Tariffing.CardManagerDriver.DTOs
     public class Section
     {
         [JsonProperty("Id")]
-        public System.Guid Id { get; set; }
+        public Guid Id { get; set; }
 
         [JsonProperty("Name")]
         public string Name { get; set; }
@@ -24,7 +24,7 @@ namespace Get.Plugin.Front.Tariffing.CardManagerDriver.DTOs
         [JsonProperty("Tables")]
         public List<Table> Tables { get; set; }
 
-        public Section(System.Guid id, string name, string tariffClass, List<Table> tables)
+        public Section(Guid id, string name, string tariffClass, List<Table> tables)
         {
             this.Id = id;
             this.Name = name;

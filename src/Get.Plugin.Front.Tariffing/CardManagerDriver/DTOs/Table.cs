@@ -6,7 +6,7 @@ namespace Get.Plugin.Front.Tariffing.CardManagerDriver.DTOs
     public class Table
     {
         [JsonProperty("Id")]
-        public System.Guid Id { get; set; }
+        public Guid Id { get; set; }
 
         [JsonProperty("Number")]
         public int Number { get; set; }
