@@ -53,7 +53,7 @@ namespace Get.Plugin.Front.Tariffing.DTOs
         public bool IsManuallyOrder { get; set; }
 
         public CustomData() { }
-        public CustomData(Guid orderId, Guid serviceId, Guid terminalId, List<StopProduct> stopProductsIds)
+        public CustomData(Guid orderId, Guid serviceId, Guid terminalId, List<StopProduct> stopProducts)
         {
             OrderId = orderId;
             ServiceId = serviceId;
@@ -63,7 +63,7 @@ namespace Get.Plugin.Front.Tariffing.DTOs
             IsStopped = false;
             CountMinutes = 0;
             StartTime = null;
-            StopProducts = stopProductsIds;
+            StopProducts = stopProducts;
             IsManuallyOrder = true;
         }
     }

@@ -27,7 +27,7 @@ namespace Get.Plugin.Front.Tariffing.DTOs
 
         public ExternalData() { }
 
-        public ExternalData(Guid orderId, Guid serviceId, Guid terminalId, List<StopProduct> stopProductsIds)
+        public ExternalData(Guid orderId, Guid serviceId, Guid terminalId, List<StopProduct> stopProducts)
         {
             OrderId = orderId;
             ServiceId = serviceId;
@@ -37,7 +37,7 @@ namespace Get.Plugin.Front.Tariffing.DTOs
             IsStopped = false;
             CountMinutes = 0;
             StartTime = null;
-            StopProducts = stopProductsIds;
+            StopProducts = stopProducts;
         }
     }
 }

@@ -37,8 +37,8 @@ namespace Get.Plugin.Front.Tariffing.Handlers
         public static bool TryGet(Guid orderId, out CustomData externalData)
         {
             string id = $"TariffingPlugin_{orderId}";
-            string s = PluginContext.Operations.TryGetCustomData(id);
-            externalData = string.IsNullOrEmpty(s) ? null : JsonConvert.DeserializeObject<CustomData>(s);
+            string data = PluginContext.Operations.TryGetCustomData(id);
+            externalData = string.IsNullOrEmpty(data) ? null : JsonConvert.DeserializeObject<CustomData>(data);
             return externalData != null;
         }
 
@@ -78,10 +78,10 @@ namespace Get.Plugin.Front.Tariffing.Handlers
             var result=new List<CustomData>();
             foreach (var order in orders)
             {
-                string t = PluginContext.Operations.TryGetCustomData($"TariffingPlugin_{order.Id}");
-                if (!string.IsNullOrEmpty(t))
+                string data = PluginContext.Operations.TryGetCustomData($"TariffingPlugin_{order.Id}");
+                if (!string.IsNullOrEmpty(data))
                 {
-                    result.Add(JsonConvert.DeserializeObject<CustomData>(t));
+                    result.Add(JsonConvert.DeserializeObject<CustomData>(data));
                 }
             }
 
@@ -91,18 +91,18 @@ namespace Get.Plugin.Front.Tariffing.Handlers
         public static void RemoveAllOldOrders()
         {
             var databaseOrders = OrdersDB.GetAll();
-            foreach (var o in databaseOrders)
+            foreach (var databaseOrderId in databaseOrders)
             {
-                if (Guid.TryParse(o, out Guid orderId))
+                if (Guid.TryParse(databaseOrderId, out Guid orderId))
                 {
                     var order = PluginContext.Operations.TryGetOrderById(orderId);
                     if (order is null || order.Status == OrderStatus.Deleted)
                     {
-                        PluginContext.Operations.TryRemoveCustomData($"TariffingPlugin_{o}");
+                        PluginContext.Operations.TryRemoveCustomData($"TariffingPlugin_{databaseOrderId}");
                         OrdersDB.Remove(orderId);
                         if (Settings.Default.AdvancedLogging)
                         {
-                            PluginContext.Log.Info("Order with id " + o + " remove fromve DB");
+                            PluginContext.Log.Info("Order with id " + databaseOrderId + " remove fromve DB");
                         }
                     }
                 }

@@ -140,11 +140,11 @@ namespace Get.Plugin.Front.Tariffing.Handlers
             productsForAdd.ForEach(product => editSession.AddOrderProductItem(1, product, orderStub, orderGuestItemStub, product.TryGetDisabledSizes()?.FirstOrDefault()));
             editSession.AddOrderServiceItem(serviceProduct, orderStub, orderGuestItemStub);
 
-            var orderItem = PluginContext.Operations.SubmitChanges(editSession, TariffingPlugin.Credentials).Get(orderStub);
+            var createdOrder = PluginContext.Operations.SubmitChanges(editSession, TariffingPlugin.Credentials).Get(orderStub);
 
             CustomDataHandler.AddOrUpdate(new CustomData
             {
-                ServiceId = orderItem.Items.OfType<IOrderServiceItem>().First(s => s.Service.Id == serviceProduct.Id).Id,
+                ServiceId = createdOrder.Items.OfType<IOrderServiceItem>().First(s => s.Service.Id == serviceProduct.Id).Id,
                 StartTime = null,
                 StopProducts = new List<StopProduct>(),
                 IsStopped = false,
@@ -152,11 +152,11 @@ namespace Get.Plugin.Front.Tariffing.Handlers
                 WaitingStop = false,
                 CountMinutes = default,
                 LastChangedTerminalId = PluginContext.Operations.GetHostTerminal().Id,
-                OrderId = orderItem.Id,
+                OrderId = createdOrder.Id,
                 IsManuallyOrder = false
             });
 
-            return orderItem;
+            return createdOrder;
         }
 
         public static bool IsTableFree(Guid tableId)

@@ -14,17 +14,17 @@ namespace Get.Plugin.Front.Tariffing.Observers
         {
             get
             {
-                var allextServValues = PluginContext.Operations.TryGetCustomData(TariffingPlugin.ExtDataKey) ?? string.Empty;
-                if (string.IsNullOrEmpty(allextServValues))
+                var serializedExternalData = PluginContext.Operations.TryGetCustomData(TariffingPlugin.ExtDataKey) ?? string.Empty;
+                if (string.IsNullOrEmpty(serializedExternalData))
                 {
                     Clear();
                     PluginContext.Operations.AddOrUpdateCustomData(TariffingPlugin.ExtDataKey, JsonConvert.SerializeObject(new List<ExternalData>()));
-                    allextServValues = PluginContext.Operations.TryGetCustomData(TariffingPlugin.ExtDataKey);
+                    serializedExternalData = PluginContext.Operations.TryGetCustomData(TariffingPlugin.ExtDataKey);
                 }
 
-                if (!string.IsNullOrEmpty(allextServValues))
+                if (!string.IsNullOrEmpty(serializedExternalData))
                 {
-                    return JsonConvert.DeserializeObject<List<ExternalData>>(allextServValues);
+                    return JsonConvert.DeserializeObject<List<ExternalData>>(serializedExternalData);
                 }
 
                 return null;
@@ -51,11 +51,11 @@ namespace Get.Plugin.Front.Tariffing.Observers
                 Remove(existedExtData);
             }
 
-            var extatData = new List<ExternalData>(AllExternalData);
+            var allExternalData = new List<ExternalData>(AllExternalData);
 
-            extatData.Add(externalData);
+            allExternalData.Add(externalData);
 
-            Save(extatData);
+            Save(allExternalData);
 
             if (Settings.Default.AdvancedLogging)
             {

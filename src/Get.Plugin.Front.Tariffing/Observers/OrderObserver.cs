@@ -39,7 +39,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
 
         private bool _orderCheckedAfterStatusChange;
 
-        private bool _servicePrinted
+        private bool _servicePrintedLongAgo
         {
             get
             {
@@ -231,7 +231,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
         {
             var updatedCountMinutes = 0;
 
-            var updatedStopProductsCount = false;
+            var stopProductsUpdated = false;
 
             var currentTerminalId = PluginContext.Operations.GetHostTerminal().Id;
 
@@ -260,7 +260,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
                 return;
             }
 
-            var printedStopProducts = new List<IOrderProductItem>();
+            var notPrintedStopProducts = new List<IOrderProductItem>();
 
             // Получаем все удаленные стоп-блюда из списка
             var deletedProductsFromOrder = new List<IOrderProductItem>(productsInOrder.Where(item => item.Deleted));
@@ -300,7 +300,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
                             Amount = count,
                         });
                         updatedCountMinutes += localCount * stopProduct.CountMinutes;
-                        updatedStopProductsCount = true;
+                        stopProductsUpdated = true;
                     }
                     else if (stopProduct == null)
                     {
@@ -311,17 +311,17 @@ namespace Get.Plugin.Front.Tariffing.Observers
                             Amount = count
                         });
                         updatedCountMinutes += addedStopProduct.CountMinutes * count;
-                        updatedStopProductsCount = true;
+                        stopProductsUpdated = true;
                     }
 
                     if (!stopProductItem.Deleted && !stopProductItem.PrintTime.HasValue)
                     {
-                        printedStopProducts.Add(stopProductItem);
+                        notPrintedStopProducts.Add(stopProductItem);
                     }
                 }
             }
 
-            if (updatedStopProductsCount)
+            if (stopProductsUpdated)
             {
                 externalData.StartTime = externalData.StartTime.HasValue && externalData.StartTime.Value >= DateTime.Now ? externalData.StartTime.Value.AddMinutes(updatedCountMinutes) : DateTime.Now.AddMinutes(updatedCountMinutes);
                 externalData.StopProducts = new List<StopProduct>(stopProducts);
@@ -331,7 +331,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
 
             externalData.IsStopped = externalData.StartTime.HasValue && externalData.StartTime.Value > DateTime.Now;
 
-            if (currentTerminalOrder.Status == OrderStatus.New && externalData.StartTime != null && (!externalData.IsStopped && externalData.LastChangedTerminalId == currentTerminalId || updatedStopProductsCount))
+            if (currentTerminalOrder.Status == OrderStatus.New && externalData.StartTime != null && (!externalData.IsStopped && externalData.LastChangedTerminalId == currentTerminalId || stopProductsUpdated))
             {
                 externalData = TryStopOrStartService(currentTerminalOrder, serviceItem, externalData);
 
@@ -345,9 +345,9 @@ namespace Get.Plugin.Front.Tariffing.Observers
                 PluginContext.Operations.AddWarningMessage($"Стол {currentTerminalOrder.Tables.First().Number}. В заказе {currentTerminalOrder.Number} присутвуют удаленные стоп-блюда. Таймер не будет остановен. Ожидаемое время старта услуги: {externalData.StartTime.Value.ToString("HH:mm")}", "Get.Front.Tariffing", TimeSpan.FromSeconds(30));
             }
 
-            if (printedStopProducts.Count > 0)
+            if (notPrintedStopProducts.Count > 0)
             {
-                PrintStopProductsItems(currentTerminalOrder, printedStopProducts);
+                PrintStopProductsItems(currentTerminalOrder, notPrintedStopProducts);
             }
         }
 
@@ -547,14 +547,14 @@ namespace Get.Plugin.Front.Tariffing.Observers
             }
 
             Tariff generalTariff = null;
-            var isGeneralTariffInOrder = order.Items?.OfType<IOrderProductItem>()?.FirstOrDefault(i => !i.Deleted && !string.IsNullOrEmpty(i.Product.DescriptionForeign) && DescriptionObserver.TryGetGeneralTariff(i.Product, out generalTariff)) ?? order.Items?.OfType<IOrderProductItem>()?.FirstOrDefault(i => !string.IsNullOrEmpty(i.Product.DescriptionForeign) && DescriptionObserver.TryGetGeneralTariff(i.Product, out generalTariff));
+            var generalTariffItem = order.Items?.OfType<IOrderProductItem>()?.FirstOrDefault(i => !i.Deleted && !string.IsNullOrEmpty(i.Product.DescriptionForeign) && DescriptionObserver.TryGetGeneralTariff(i.Product, out generalTariff)) ?? order.Items?.OfType<IOrderProductItem>()?.FirstOrDefault(i => !string.IsNullOrEmpty(i.Product.DescriptionForeign) && DescriptionObserver.TryGetGeneralTariff(i.Product, out generalTariff));
 
-            if (isGeneralTariffInOrder == null)
+            if (generalTariffItem == null)
             {
                 return false;
             }
 
-            if (isGeneralTariffInOrder.Deleted)
+            if (generalTariffItem.Deleted)
             {
                 CustomDataHandler.Remove(externalData.OrderId);
                 return false;
@@ -878,22 +878,22 @@ namespace Get.Plugin.Front.Tariffing.Observers
 
         private void SplitOrderItemsAndUpdateCurrentOrder()
         {
-            var curTerItem = PluginContext.Operations.GetOrderById(_currentOrder.Id);
+            var currentTerminalOrder = PluginContext.Operations.GetOrderById(_currentOrder.Id);
 
-            var productsInOrder = curTerItem.Items?.OfType<IOrderProductItem>()?.ToList()
+            var productsInOrder = currentTerminalOrder.Items?.OfType<IOrderProductItem>()?.ToList()
                                                    .Where(item => !string.IsNullOrEmpty(item.Product.DescriptionForeign) && item.Product.DescriptionForeign.Contains("countMinutes") && item.Amount > 1 && !item.Deleted).ToList();
 
             foreach (var stopProduct in new List<IOrderProductItem>(productsInOrder))
             {
-                curTerItem = PluginContext.Operations.TryGetOrderById(curTerItem.Id);
+                currentTerminalOrder = PluginContext.Operations.TryGetOrderById(currentTerminalOrder.Id);
 
                 var editSession = PluginContext.Operations.CreateEditSession();
 
-                PluginContext.Log.Info($"Order {curTerItem.Number} (id: {curTerItem.Id}). Split operations for order.");
+                PluginContext.Log.Info($"Order {currentTerminalOrder.Number} (id: {currentTerminalOrder.Id}). Split operations for order.");
 
                 for (decimal i = stopProduct.Amount; i > 1; i--)
                 {
-                    editSession.SplitOrderCookingItem(1, curTerItem, stopProduct);
+                    editSession.SplitOrderCookingItem(1, currentTerminalOrder, stopProduct);
                 }
 
                 PluginContext.Operations.SubmitChanges(editSession, TariffingPlugin.Credentials);
@@ -952,7 +952,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
                 return;
             }
 
-            if (_servicePrinted && !_service.IsStarted)
+            if (_servicePrintedLongAgo && !_service.IsStarted)
             {
                 PluginContext.Log.Warn($"The service '{_service.Service.Name}' (id: {_service.Service.Id}, article: {_service.Service.Number}) was printed more than a minute ago. There will be no check to start the service. Order {_currentOrder.Number} (id: {_currentOrder.Id}).");
                 PluginContext.Operations.AddWarningMessage($"Стол {_currentOrder.Tables.First().Number}. Услуга '{_service.Service.Name}' (заказ № {_currentOrder.Number}) была отпечатана больше {_minSecAfterPrint} секунд назад. Проверка на старт услуги не будет произведена.", "Get.Front.Tariffing", TimeSpan.FromSeconds(20));
@@ -982,7 +982,7 @@ namespace Get.Plugin.Front.Tariffing.Observers
         private bool CheckProductsCount(IOrder order, bool addedGeneralTariff = false)
         {
             int? productsInOrderCounts;
-            bool isOrderCurrentAndHasProducts;
+            bool isOrderChangedOnHostTerminal;
 
             if (!addedGeneralTariff)
             {
@@ -993,15 +993,15 @@ namespace Get.Plugin.Front.Tariffing.Observers
                 productsInOrderCounts = order.Items?.OfType<IOrderProductItem>()?.Where(item => !item.Deleted && (DescriptionObserver.IsDefaultTariff(item) || DescriptionObserver.IsGeneralTariff(item)))?.Count();
             }
 
-            isOrderCurrentAndHasProducts = PluginContext.Operations.GetHostTerminal().Id == order.LastChangedTerminalId;
+            isOrderChangedOnHostTerminal = PluginContext.Operations.GetHostTerminal().Id == order.LastChangedTerminalId;
 
-            if (isOrderCurrentAndHasProducts && (productsInOrderCounts == null || productsInOrderCounts == 0))
+            if (isOrderChangedOnHostTerminal && (productsInOrderCounts == null || productsInOrderCounts == 0))
             {
                 PluginContext.Operations.AddErrorMessage($"Стол {order.Tables.First().Number}. В заказе {order.Number} отсутствует тариф. Добавьте тариф в заказ.", "Get.Front.Tariffing", TimeSpan.FromSeconds(30));
                 PluginContext.Log.Error($"Order {order.Number} (id: {order.Id}). On table {order.Tables.First().Number} added {_serviceProducts.Count} tariffs. Add a tariff to order.");
             }
 
-            if (isOrderCurrentAndHasProducts && productsInOrderCounts > order.Guests.Count)
+            if (isOrderChangedOnHostTerminal && productsInOrderCounts > order.Guests.Count)
             {
                 PluginContext.Operations.AddErrorMessage($"Стол {order.Tables.First().Number}. В заказе {order.Number} добавлено {_serviceProducts.Count} тарифа. Удалите лишние тарифы из заказа.", "Get.Front.Tariffing", TimeSpan.FromSeconds(30));
                 PluginContext.Log.Error($"Order {order.Number} (id: {order.Id}). On table {order.Tables.First().Number} added {_serviceProducts.Count} tariffs. Remove excess tariffs per order.");
